@@ -215,29 +215,7 @@ namespace Resto.Front.Api.CydeVel
             try
             {
                 PluginContext.Log.Info("GetBalance");
-                var result = viewManager.ShowExtendedInputDialog(
-                                                        "Проведите картой или введите ее номер",
-                                                         "",
-                                                        new ExtendedInputDialogSettings
-                                                        {
-                                                            EnableNumericString = true,
-                                                            TabTitleNumericString = "Введите номер карты",
-                                                            EnableBarcode = true,
-                                                            TabTitleBarcode = "Считайте штрихкод",
-                                                            EnableCardSlider = true,
-                                                            EnablePhone = true,
-                                                            TabTitlePhone = "Введите номер телефона"
-                                                        }
-                                                        );
-
-                string cardNumber = (result as StringInputDialogResult)?.Result;
-                // The first non-null of typed number, card track and barcode wins; only a phone
-                // dialog result leaves cardNumber null.
-                cardNumber = cardNumber ?? (result as CardInputDialogResult)?.FullCardTrack ?? (result as BarcodeInputDialogResult)?.Barcode;
-                var phone = (result as PhoneInputDialogResult)?.PhoneNumber;
-
-                if (cardNumber != null)
-                    cardNumber = LoyaProcessors.Filter(cardNumber);
+                var cardNumber = LoyaProcessors.ReadCard(viewManager, out var phone);
 
                 // "1" is passed as the check number for this lookup.
                 var precheck = Loya.Precheck(Guid.NewGuid().ToString(), "1", cardNumber, phone, new List<Item>());
@@ -349,21 +327,7 @@ namespace Resto.Front.Api.CydeVel
                     return;
                 }
 
-                var items = new List<Item>();
-                var counter = 0;
-                foreach(var item in orderItems.Where(a => !a.Deleted)) {
-                    counter += 1;
-                    items.Add(new Item
-                    {
-                        sku = item.Product.Number,
-                        id = counter,
-                        quantity = item.Amount,
-                        price = item.Product.Price.ToString("0.##").Replace(",", "."),
-                        total = item.ResultSum.ToString("0.##").Replace(",", "."),
-                        minTotal = "0",
-                        weight = "piece"
-                    });
-                }
+                var items = LoyaProcessors.ProductItems(orderItems);
 
                 string rkGuid = Guid.NewGuid().ToString();
                 RawCheck precheck = Loya.Precheck(rkGuid, order.Number.ToString(), commentText, null, items);

@@ -1,9 +1,5 @@
 using System;
 using Resto.Front.Api;
-using Resto.Front.Api.Data.Application;
-using Resto.Front.Api.Data.Cheques.Operations;
-using Resto.Front.Api.Data.Cheques.PaymentTypes;
-using Resto.Front.Api.Data.Company;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Organization;
 using Resto.Front.Api.Data.Payments;

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Cheques;
-using Resto.Front.Api.Data.Common;
 using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.Data.Payments;
 using Resto.Front.Api.Data.Security;
@@ -107,6 +106,76 @@ namespace Resto.Front.Api.CydeVel
             PluginContext.Log.InfoFormat("Card is '{0}'", res);
             return res;
         }
+        /// <summary>
+        /// Asks for a card with the dialog of the balance menu and runs it through Filter. A phone
+        /// answer leaves the card null and comes back in phone.
+        /// </summary>
+        public static string ReadCard(IViewManager viewManager, out string phone)
+        {
+            var result = viewManager.ShowExtendedInputDialog(
+                                                    "Проведите картой или введите ее номер",
+                                                     "",
+                                                    new ExtendedInputDialogSettings
+                                                    {
+                                                        EnableNumericString = true,
+                                                        TabTitleNumericString = "Введите номер карты",
+                                                        EnableBarcode = true,
+                                                        TabTitleBarcode = "Считайте штрихкод",
+                                                        EnableCardSlider = true,
+                                                        EnablePhone = true,
+                                                        TabTitlePhone = "Введите номер телефона"
+                                                    }
+                                                    );
+
+            string cardNumber = (result as StringInputDialogResult)?.Result;
+            // The first non-null of typed number, card track and barcode wins; only a phone
+            // dialog result leaves cardNumber null.
+            cardNumber = cardNumber ?? (result as CardInputDialogResult)?.FullCardTrack ?? (result as BarcodeInputDialogResult)?.Barcode;
+            phone = (result as PhoneInputDialogResult)?.PhoneNumber;
+
+            if (cardNumber != null)
+                cardNumber = Filter(cardNumber);
+            return cardNumber;
+        }
+
+        /// <summary>
+        /// The order's product lines as check items, numbered from 1; deleted lines are left out.
+        /// </summary>
+        public static List<Item> ProductItems(IEnumerable<IOrderProductItem> orderItems)
+        {
+            var items = new List<Item>();
+            var counter = 0;
+            foreach(var item in orderItems.Where(a => !a.Deleted)) {
+                counter += 1;
+                items.Add(new Item
+                {
+                    sku = item.Product.Number,
+                    id = counter,
+                    quantity = item.Amount,
+                    price = item.Product.Price.ToString("0.##").Replace(",", "."),
+                    total = item.ResultSum.ToString("0.##").Replace(",", "."),
+                    minTotal = "0",
+                    weight = "piece"
+                });
+            }
+            return items;
+        }
+
+        /// <summary>
+        /// Nothing is collected when the order already has a check, which a card in a kitchen
+        /// comment gives. Otherwise the card is asked for and the precheck of the order's items is
+        /// handed on as rollback data to OnPaymentAdded and Pay.
+        /// </summary>
+        public static void CollectData(Guid orderId, Guid paymentTypeId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager, IPaymentDataContext context)
+        {
+            if (ProcessorsData.ContainsKey(orderId))
+                return;
+            var cardNumber = ReadCard(viewManager, out var phone);
+            var order = PluginContext.Operations.GetOrderById(orderId);
+            var items = ProductItems(order.Items.Select(a => a as IOrderProductItem));
+            context.SetRollbackData(Loya.Precheck(Guid.NewGuid().ToString(), order.Number.ToString(), cardNumber, phone, items));
+        }
+
         /// <summary>
         /// Makes the order hold exactly one payment of this type with the given sum. A sum of 0
         /// removes the payment if there is one and otherwise does nothing. min and max set the

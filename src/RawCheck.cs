@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Resto.Front.Api.Data.Common;
 
 namespace Resto.Front.Api.CydeVel
 {
@@ -340,5 +339,77 @@ namespace Resto.Front.Api.CydeVel
         /// Описание
         /// </summary>
         public string text { get; set; }
+    }
+
+    /// <summary>
+    /// Скидка кампании в чеке
+    /// </summary>
+    public class Result
+    {
+        public Campaign campaign { get; set; }
+        /// <summary>
+        /// Sent with '.' as the separator, as RawCheck.total.
+        /// </summary>
+        public string discount { get; set; }
+    }
+
+    /// <summary>
+    /// Скидка/бонусы к оплате по позиции
+    /// </summary>
+    public class RawItemAward
+    {
+        public string discount { get; set; }
+        public string allowBonusInCurrency { get; set; }
+    }
+
+    /// <summary>
+    /// Использованные при оплате скидка, бонусы и подарки
+    /// </summary>
+    public class RawCheckUserdAwards
+    {
+        public decimal? usedBonusInCurrency { get; set; }
+        public decimal? usedDiscount { get; set; }
+        public List<RawGift> usedGiftList { get; set; }
+    }
+
+    /// <summary>
+    /// Подарки кампании на выбор
+    /// </summary>
+    public class RawGiftList
+    {
+        public int? campaignId { get; set; }
+        public int? listId { get; set; }
+        public List<RawGiftSku> skuList { get; set; }
+    }
+
+    public class RawGiftSku
+    {
+        public string sku { get; set; }
+        public string name { get; set; }
+    }
+
+    /// <summary>
+    /// Подарок, добавленный в заказ
+    /// </summary>
+    public class RawGift
+    {
+        public int? campaignId { get; set; }
+        public int? listId { get; set; }
+        public int? quantity { get; set; }
+        public string sku { get; set; }
+        public string name { get; set; }
+    }
+}
+
+namespace Resto.Front.Api.CydeVel.LoyaClasses
+{
+    /// <summary>
+    /// Body of the back office login.
+    /// </summary>
+    public class LoyaLogin
+    {
+        public string apikey { get; set; }
+        public string email { get; set; }
+        public string password { get; set; }
     }
 }
