@@ -321,7 +321,8 @@ namespace Resto.Front.Api.CydeVel
         /// <summary>
         /// Adds one free unit of each gift sku not already recorded for the order. It also appends
         /// a zero-price line to the check for each one. Skus the front cannot find are skipped with
-        /// a warning.
+        /// a warning. Returns the gifts recorded before with the new ones, as the callers replace
+        /// the order's list with it.
         /// </summary>
         public static List<RawGift> AddGifts(IOrder order, IOperationService operations, RawCheck result)
         {
@@ -333,7 +334,7 @@ namespace Resto.Front.Api.CydeVel
                 return new List<RawGift>();
             }
 
-            var newGifts = new List<RawGift>();
+            var newGifts = Gifts.ContainsKey(order.Id) ? new List<RawGift>(Gifts[order.Id]) : new List<RawGift>();
             foreach (var awardsGift in result.awards.giftList)
             {
                 foreach (var sku in awardsGift.skuList)
