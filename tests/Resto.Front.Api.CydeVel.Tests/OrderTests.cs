@@ -96,17 +96,17 @@ namespace Resto.Front.Api.CydeVel.Tests
             var order = host.Order("карта 1000001", "1", "3");
             host.ServiceCheque(order);
             var bonus = LoyaProcessors.Processors[0];
-            var discount = LoyaProcessors.Processors[1];
+            var contexts = LoyaProcessors.Processors.ToDictionary(p => p, p => new PaymentDataContext());
             host.View.YesNoAnswer = true;
 
-            foreach (var processor in new[] { discount, bonus })
-                processor.CollectData(order.Id, Guid.Empty, host.Cashier, host.Printer, host.View, new PaymentDataContext());
-            bonus.OnPaymentAdded(order, null, host.Cashier, host.Host, host.Printer, host.View, new PaymentDataContext());
+            foreach (var (processor, context) in contexts)
+                processor.CollectData(order.Id, Guid.Empty, host.Cashier, host.Printer, host.View, context);
+            bonus.OnPaymentAdded(order, null, host.Cashier, host.Host, host.Printer, host.View, contexts[bonus]);
             Assert.Equal(190m, PaymentSum(order, PluginHost.DiscountTypeId));
             Assert.Equal(300m, PaymentSum(order, PluginHost.BonusTypeId));
 
-            foreach (var processor in new[] { discount, bonus })
-                processor.Pay(300, order, null, Guid.NewGuid(), null, host.Cashier, host.Host, host.Printer, host.View, new PaymentDataContext());
+            foreach (var (processor, context) in contexts)
+                processor.Pay(300, order, null, Guid.NewGuid(), null, host.Cashier, host.Host, host.Printer, host.View, context);
 
             var queued = Assert.Single(Storage.GetCheques());
             Assert.Equal(300m, queued.usedAwards.usedBonusInCurrency);
