@@ -47,7 +47,7 @@ namespace Resto.Front.Api.CydeVel.Tests
         }
 
         [Fact]
-        public void QueuedConfirmationStaysUntilTheServiceTakesIt()
+        public void QueuedConfirmationStaysUntilTheTimerDeliversIt()
         {
             using var host = new PluginHost();
             var check = Loya.Precheck(Guid.NewGuid().ToString(), "1", "1000001", null, new List<Item>());
@@ -61,7 +61,7 @@ namespace Resto.Front.Api.CydeVel.Tests
             Assert.Contains(check.id, File.ReadAllText(PluginHost.DataFile));
 
             host.Loya = new LoyaServer.LoyaService(Properties.Settings.Default.server + "/");
-            Assert.True(Loya.SendConfirmCheck(check));
+            typeof(CydeVel).GetMethod("SendConfirm", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(host.Plugin, new object[] { null });
             Assert.Empty(Storage.GetCheques());
             Assert.DoesNotContain(check.id, File.ReadAllText(PluginHost.DataFile));
             Assert.Equal(312m, (decimal)host.Loya.State["clients"][0]["balance"]);
