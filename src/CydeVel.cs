@@ -246,13 +246,13 @@ namespace Resto.Front.Api.CydeVel
         }
 
         /// <summary>
-        /// Adds loyalty lines to the bill only when a precheck is stored for the order; returning
-        /// null leaves the bill unchanged.
+        /// Adds loyalty lines to the bill only when a precheck is stored for the order and is not
+        /// null; returning null leaves the bill unchanged.
         /// </summary>
         public BillCheque BillChequePrint(Guid orderId)
         {
             PluginContext.Log.Info("BillChequePrint");
-            if (LoyaProcessors.ProcessorsData.ContainsKey(orderId))
+            if (LoyaProcessors.ProcessorsData.ContainsKey(orderId) && LoyaProcessors.ProcessorsData[orderId] != null)
             {
                 var calculations = LoyaProcessors.ProcessorsData[orderId];
 
@@ -271,10 +271,10 @@ namespace Resto.Front.Api.CydeVel
                                                                      new XAttribute("right", calculations.awards.awardBonusInCurrency)),
                                                 new XElement("pair", new XAttribute("left", calculations.results.FirstOrDefault(a => decimal
                                                                                                         .Parse(a.discount
-                                                                                                                .Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ?? "0") > 0)?.campaign?.name ?? "Скидка Loya:"),
+                                                                                                                ?.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ?? "0") > 0)?.campaign?.name ?? "Скидка Loya:"),
                                                                      new XAttribute("right", calculations.awards.discount)),
                                                 new XElement("pair", new XAttribute("left", "Итого к оплате: "),
-                                                                     new XAttribute("right", sum.ToString("#.##").Replace(",", ".")))
+                                                                     new XAttribute("right", sum.ToString("0.##").Replace(",", ".")))
                                             );
 
                 if (LoyaProcessors.Gifts.ContainsKey(orderId))
@@ -300,10 +300,9 @@ namespace Resto.Front.Api.CydeVel
                 var loyaltyService = ctx.Item2;
                 var rootItems = order.Items;
 
-                // The as-cast yields null for items that are not product items; the later property
-                // accesses on such entries throw and are caught below.
+                // The as-cast yields null for items that are not product items; those are left out.
                 List<IOrderProductItem> orderItems = rootItems.Select(a => a as IOrderProductItem)
-                                                              .ToList();
+                                                              .Where(a => a != null).ToList();
 
                 var forComment = orderItems.Select(a => a.Comment)
                                            .Where(a => a != null && !a.Deleted);
@@ -429,7 +428,7 @@ namespace Resto.Front.Api.CydeVel
                     var counter = 0;
                     // Modifiers get ids that continue the same counter. Example: item 1 with two
                     // modifiers gives ids 1, 2, 3, and the next item gets id 4.
-                    foreach (var item in order.Items.Select(a => a as IOrderProductItem).Where(a => !a.Deleted))
+                    foreach (var item in order.Items.Select(a => a as IOrderProductItem).Where(a => a != null && !a.Deleted))
                     {
                         counter += 1;
                         cookingitems.Add(new Item
@@ -527,8 +526,9 @@ namespace Resto.Front.Api.CydeVel
 
                 return new CashCheque { AfterCheque = footer };
             }
-            catch (PaymentActionFailedException)
+            catch (PaymentActionFailedException pafe)
             {
+                PluginContext.Log.Error(pafe.ToString());
                 return null;
             }
             catch (Exception e)

@@ -95,15 +95,15 @@ namespace Resto.Front.Api.CydeVel
     {
         private static WebClientEx _backWebClient;
         /// <summary>
-        /// Lazily logs in on first use. Login returns null on failure, so the next access retries,
-        /// and a failed login makes the caller hit a NullReferenceException.
+        /// Lazily logs in on first use. Login returns null on failure, so the access throws and the
+        /// next access retries.
         /// </summary>
         private static WebClientEx BackWebClient
         {
             get
             {
                 if (_backWebClient == null)
-                    _backWebClient = Login();
+                    _backWebClient = Login() ?? throw new Exception("Login failed");
                 return _backWebClient;
             }
         }
@@ -191,7 +191,7 @@ namespace Resto.Front.Api.CydeVel
         public static RawCheck Precheck(string id, string number, string card, string phone, List<Item> check)
         {
             // Each item total is parsed after turning both ',' and '.' into the current culture's
-            // separator, so "1,5" and "1.5" both read as 1.5. The sum is formatted with "#.##" and
+            // separator, so "1,5" and "1.5" both read as 1.5. The sum is formatted with "0.##" and
             // any comma is replaced by '.', for example 12.5 + 3 becomes "15.5". A null list gives
             // "0.0". A null item total throws.
             var rawCheck = new RawCheck
@@ -203,13 +203,12 @@ namespace Resto.Front.Api.CydeVel
                 cardNumber = card,
                 phoneNumber = phone,
                 chType = 1,
-                total = check?.Sum(a => decimal.Parse(a.total.Replace(",", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))).ToString("#.##").Replace(",", ".") ?? "0.0",
+                total = check?.Sum(a => decimal.Parse(a.total.Replace(",", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator))).ToString("0.##").Replace(",", ".") ?? "0.0",
                 items = check,
                 date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
             };
-            // "#.##" formats a zero sum as an empty string, so the zero case is reset to "0.0"
-            // here.
-            if (rawCheck.total == "") rawCheck.total = "0.0";
+            // "0.##" formats a zero sum as "0", so the zero case is reset to "0.0" here.
+            if (rawCheck.total == "0") rawCheck.total = "0.0";
             var json = JsonConvert.SerializeObject(rawCheck);
 
             try

@@ -172,7 +172,7 @@ namespace Resto.Front.Api.CydeVel
                 return;
             var cardNumber = ReadCard(viewManager, out var phone);
             var order = PluginContext.Operations.GetOrderById(orderId);
-            var items = ProductItems(order.Items.Select(a => a as IOrderProductItem));
+            var items = ProductItems(order.Items.Select(a => a as IOrderProductItem).Where(a => a != null));
             context.SetRollbackData(Loya.Precheck(Guid.NewGuid().ToString(), order.Number.ToString(), cardNumber, phone, items));
         }
 
@@ -198,9 +198,8 @@ namespace Resto.Front.Api.CydeVel
                     PluginContext.Log.InfoFormat("Change type {0}", pt.Type.Name);
                     s.ChangePaymentItemSum(sum, min, max, pt, order);
                 }
-                // Changes are submitted under the fixed PIN "0000", not under the cashier passed
-                // to OnPaymentAdded.
-                operations.SubmitChanges(operations.AuthenticateByPin("0000"), s);
+                // Changes are submitted under the credentials of the user acting at the front.
+                operations.SubmitChanges(operations.GetCredentials(), s);
             }
             else if (sum != 0)
             {
@@ -209,7 +208,7 @@ namespace Resto.Front.Api.CydeVel
                 // the new item too.
                 var p = s.AddPaymentItem(sum, null, type, order);
                 s.ChangePaymentItemSum(sum, min, max, p, order);
-                operations.SubmitChanges(operations.AuthenticateByPin("0000"), s);
+                operations.SubmitChanges(operations.GetCredentials(), s);
             }
         }
         /// <summary>
@@ -373,7 +372,7 @@ namespace Resto.Front.Api.CydeVel
                                 }
                             }
 
-                            operations.SubmitChanges(operations.AuthenticateByPin("0000"), s);
+                            operations.SubmitChanges(operations.GetCredentials(), s);
 
 
                         }
@@ -432,15 +431,17 @@ namespace Resto.Front.Api.CydeVel
                 var discount = payments.FirstOrDefault(a => a.Type.Id == Discount.Id)?.Sum ?? 0;
                 var cash = PluginContext.Operations.GetOrderById(order.Id).ResultSum - bonus - discount;
                 PluginContext.Log.InfoFormat("Bonus:{0} Discount:{1} Cash: {2}", bonus, discount,cash);
+                var left = bonus;
                 foreach (var item in result.items)
                 {
-                    // Each line reports its full allowed bonus whenever any bonus was spent, even
-                    // if the cashier lowered the total. Discount is always reported in full.
+                    // Each line reports its allowed bonus until the bonus spent is used up, so the
+                    // lines add up to the sum the cashier left. Discount is always reported in full.
                     item.usedAwards = new RawCheckUserdAwards();
                     if (bonus > 0)
                     {
-                        item.usedAwards.usedBonusInCurrency = decimal.Parse(item.awards?.allowBonusInCurrency?.Replace(".",
-                            CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ?? "0");
+                        item.usedAwards.usedBonusInCurrency = Math.Min(left, decimal.Parse(item.awards?.allowBonusInCurrency?.Replace(".",
+                            CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator) ?? "0"));
+                        left -= item.usedAwards.usedBonusInCurrency.Value;
                     }
                     else
                     {

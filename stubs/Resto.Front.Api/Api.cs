@@ -85,6 +85,8 @@ namespace Resto.Front.Api
         void AddErrorMessage(string message, string source, TimeSpan? timeout = null);
         void AddNotificationMessage(string message, string source, TimeSpan timeout);
         ICredentials AuthenticateByPin(string pin);
+        /// <summary>The credentials of the user acting at the front now.</summary>
+        ICredentials GetCredentials();
         IEditSession CreateEditSession();
         void SubmitChanges(ICredentials credentials, IEditSession session);
     }

@@ -1,6 +1,7 @@
 // Stand-in for the point-of-sale front program that loads the plugin: a plain in-memory host
-// behind the API of Api.cs. It keeps orders, products, payment types and users, applies edit
-// sessions on SubmitChanges, logs to the console and keeps what it shows and prints for reading.
+// behind the API of Api.cs. It keeps orders, products, payment types and users (one of them signed
+// in), applies edit sessions on SubmitChanges, logs to the console and keeps what it shows and
+// prints for reading.
 // There is no licence server here, so RegisterPaymentSystem always refuses.
 using System;
 using System.Collections.Generic;
@@ -45,6 +46,7 @@ namespace Resto.Front.Api.Host
         public List<Product> Products { get; } = new List<Product>();
         public List<PaymentType> PaymentTypes { get; } = new List<PaymentType>();
         public List<User> Users { get; } = new List<User>();
+        public User SignedIn { get; set; }
         public List<Order> Orders { get; } = new List<Order>();
         public List<string> ErrorMessages { get; } = new List<string>();
         public List<string> NotificationMessages { get; } = new List<string>();
@@ -88,6 +90,8 @@ namespace Resto.Front.Api.Host
 
         public ICredentials AuthenticateByPin(string pin) =>
             Users.FirstOrDefault(u => u.Pin == pin) ?? throw new UnauthorizedAccessException("Unknown PIN");
+
+        public ICredentials GetCredentials() => SignedIn ?? throw new UnauthorizedAccessException("No user signed in");
 
         public IEditSession CreateEditSession() => new EditSession();
 
@@ -186,6 +190,11 @@ namespace Resto.Front.Api.Host
         public decimal ResultSum => Product.Price * Amount;
     }
 
+    /// <summary>An order line that is not a product line, such as a compound dish.</summary>
+    public class OrderCompoundItem : IOrderItem
+    {
+    }
+
     public class OrderProductItem : IOrderProductItem
     {
         public IProduct Product { get; set; }
@@ -203,12 +212,13 @@ namespace Resto.Front.Api.Host
         public int Number { get; set; }
         public OrderStatus Status { get; set; }
         public List<OrderProductItem> Items { get; } = new List<OrderProductItem>();
+        public List<OrderCompoundItem> CompoundItems { get; } = new List<OrderCompoundItem>();
         public List<Guest> Guests { get; } = new List<Guest>();
         public List<PaymentItem> Payments { get; } = new List<PaymentItem>();
         /// <summary>The host grants no discounts of its own, so both sums are the lines with their modifiers.</summary>
         public decimal ResultSum => Items.Where(i => !i.Deleted).Sum(i => i.ResultSum + i.AssignedModifiers.Sum(m => m.ResultSum));
         public decimal FullSum => ResultSum;
-        IReadOnlyList<IOrderItem> IOrder.Items => Items;
+        IReadOnlyList<IOrderItem> IOrder.Items => Items.Concat<IOrderItem>(CompoundItems).ToList();
         IReadOnlyList<IOrderGuest> IOrder.Guests => Guests;
         IReadOnlyList<IPaymentItem> IOrder.Payments => Payments;
     }

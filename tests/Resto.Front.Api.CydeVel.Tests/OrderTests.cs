@@ -17,6 +17,7 @@ namespace Resto.Front.Api.CydeVel.Tests
         {
             using var host = new PluginHost();
             var order = host.Order("карта 1000001", "1", "2");
+            order.CompoundItems.Add(new OrderCompoundItem());
             var plain = host.Order("без лука", "1", "2");
 
             host.ServiceCheque(order);
@@ -57,12 +58,16 @@ namespace Resto.Front.Api.CydeVel.Tests
             var order = host.Order("карта 1000001", "1", "2");
             host.ServiceCheque(order);
 
+            LoyaProcessors.ProcessorsData[order.Id].results.Insert(0, new Result { campaign = new Campaign { name = "Подарок" } });
             var footer = host.Plugin.BillChequePrint(order.Id).AfterFooter;
 
             var pairs = footer.Elements("pair").Select(p => (string)p.Attribute("left") + " " + (string)p.Attribute("right"));
             Assert.Equal(new[] { "Доступно бонусов для оплаты: 300.00", "Сумма бонусов к начислению: 40.50",
                                  "Скидка гостя 10% 90.00", "Итого к оплате:  810" }, pairs);
             Assert.Null(host.Plugin.BillChequePrint(host.Order(null, "1").Id));
+            var failed = host.Order("карта 1000001", "1");
+            LoyaProcessors.ProcessorsData[failed.Id] = null;
+            Assert.Null(host.Plugin.BillChequePrint(failed.Id));
         }
 
         [Fact]
@@ -104,17 +109,19 @@ namespace Resto.Front.Api.CydeVel.Tests
             bonus.OnPaymentAdded(order, null, host.Cashier, host.Host, host.Printer, host.View, contexts[bonus]);
             Assert.Equal(190m, PaymentSum(order, PluginHost.DiscountTypeId));
             Assert.Equal(300m, PaymentSum(order, PluginHost.BonusTypeId));
+            order.Payments.Single(p => p.Type.Id == PluginHost.BonusTypeId).Sum = 100;
 
             foreach (var (processor, context) in contexts)
-                processor.Pay(300, order, null, Guid.NewGuid(), null, host.Cashier, host.Host, host.Printer, host.View, context);
+                processor.Pay(100, order, null, Guid.NewGuid(), null, host.Cashier, host.Host, host.Printer, host.View, context);
 
             var queued = Assert.Single(Storage.GetCheques());
-            Assert.Equal(300m, queued.usedAwards.usedBonusInCurrency);
+            Assert.Equal(100m, queued.usedAwards.usedBonusInCurrency);
+            Assert.Equal(100m, queued.items.Sum(i => i.usedAwards.usedBonusInCurrency));
             Assert.Equal(190m, queued.usedAwards.usedDiscount);
             Assert.Contains(queued.id, System.IO.File.ReadAllText(PluginHost.DataFile));
             Assert.Single(LoyaProcessors.Coupons[order.Id]);
             var slip = Assert.Single(host.Printer.Printed);
-            Assert.Equal("70.50", slip.Elements("pair").Single(p => (string)p.Attribute("left") == "Начислено бонусов:").Attribute("right").Value);
+            Assert.Equal("80.50", slip.Elements("pair").Single(p => (string)p.Attribute("left") == "Начислено бонусов:").Attribute("right").Value);
         }
 
         [Fact]
@@ -137,6 +144,7 @@ namespace Resto.Front.Api.CydeVel.Tests
         {
             using var host = new PluginHost();
             var order = host.Order(null, "1", "2");
+            order.CompoundItems.Add(new OrderCompoundItem());
             host.View.InputAnswer = new StringInputDialogResult { Result = "1000001" };
             var context = new PaymentDataContext();
 
@@ -181,6 +189,7 @@ namespace Resto.Front.Api.CydeVel.Tests
             using var host = new PluginHost();
             var order = host.Order(null, "1", "3");
             order.Items[0].AssignedModifiers.Add(new OrderModifierItem { Product = host.Host.Products.First(p => p.Number == "901"), Amount = 1 });
+            order.CompoundItems.Add(new OrderCompoundItem());
 
             var footer = host.Plugin.CashChequePrint(order.Id).AfterCheque;
 

@@ -37,6 +37,7 @@ namespace Resto.Front.Api.CydeVel.Tests
             Host.PaymentTypes.Add(new PaymentType { Id = DiscountTypeId, Name = "Loya скидка", PaymentSystemKey = "LoyaDiscount" });
             Host.PaymentTypes.Add(new PaymentType { Id = Guid.NewGuid(), Name = "Наличные", PaymentSystemKey = "" });
             Host.Users.Add(Cashier);
+            Host.SignedIn = Cashier;
             PluginContext.SetServices(new ConsoleLog(), Host, Host, Host);
             Plugin = new CydeVel();
             foreach (var check in Storage.GetCheques())
@@ -47,7 +48,8 @@ namespace Resto.Front.Api.CydeVel.Tests
         public InMemoryHost Host { get; }
         public CydeVel Plugin { get; }
         public LoyaServer.LoyaService Loya { get; set; }
-        public User Cashier { get; } = new User { Pin = "0000" };
+        /// <summary>The cashier signed in at the front; the host knows no other user.</summary>
+        public User Cashier { get; } = new User { Pin = "1234" };
         public ViewManager View { get; } = new ViewManager();
         public ReceiptPrinter Printer { get; } = new ReceiptPrinter();
         public string Output => output.ToString();
