@@ -297,30 +297,29 @@ namespace Resto.Front.Api.CydeVel
             try
             {
                 var order = ctx.Item1;
-                var loyaltyService = ctx.Item2;
-                var rootItems = order.Items;
+                var operations = ctx.Item2;
 
                 // The as-cast yields null for items that are not product items; those are left out.
-                List<IOrderProductItem> orderItems = rootItems.Select(a => a as IOrderProductItem)
+                List<IOrderProductItem> orderItems = order.Items.Select(a => a as IOrderProductItem)
                                                               .Where(a => a != null).ToList();
 
-                var forComment = orderItems.Select(a => a.Comment)
+                var comments = orderItems.Select(a => a.Comment)
                                            .Where(a => a != null && !a.Deleted);
 
-                var commentText = (string)null;
+                string cardNumber = null;
                 // Only the first comment that matches any pattern is used.
-                foreach (var item in forComment)
+                foreach (var item in comments)
                 {
                     var result = CheckComment(item);
                     PluginContext.Log.Info("Result is " + (result ?? "null"));
                     if (result != null)
                     {
-                        commentText = result;
+                        cardNumber = result;
                         break;
                     }
                 }
 
-                if (commentText == null)
+                if (cardNumber == null)
                 {
                     PluginContext.Log.Info("Нет комментария с картой");
                     return;
@@ -329,7 +328,7 @@ namespace Resto.Front.Api.CydeVel
                 var items = LoyaProcessors.ProductItems(orderItems);
 
                 string rkGuid = Guid.NewGuid().ToString();
-                RawCheck precheck = Loya.Precheck(rkGuid, order.Number.ToString(), commentText, null, items);
+                RawCheck precheck = Loya.Precheck(rkGuid, order.Number.ToString(), cardNumber, null, items);
                 // A null precheck is stored too, so a failed request replaces the earlier result.
                 if (LoyaProcessors.ProcessorsData.ContainsKey(order.Id))
                     LoyaProcessors.ProcessorsData.Remove(order.Id);
@@ -345,7 +344,7 @@ namespace Resto.Front.Api.CydeVel
                         PluginContext.Log.Info("Добавляем подарки");
                         
 
-                        var res = LoyaProcessors.AddGifts(order, loyaltyService, precheck);
+                        var res = LoyaProcessors.AddGifts(order, operations, precheck);
 
                         // The repeated precheck is kept in both ProcessorsData and BonusData so
                         // the bill and the cash receipt see the same result.
