@@ -128,19 +128,19 @@ namespace Resto.Front.Api.CydeVel
         {
             try
             {
-                var order = ctx.Item1.Id;
+                var orderId = ctx.Item1.Id;
                 var new_ids = ctx.Item2;
                 // Aggregate without a seed throws on an empty id array; the catch below then logs
                 // it and nothing is copied.
-                PluginContext.Log.InfoFormat("On order {0} split to {1}", order, new_ids
+                PluginContext.Log.InfoFormat("On order {0} split to {1}", orderId, new_ids
                     .Select(a => a.ToString()).Aggregate((a, b) => a + ", " + b));
 
 
                 // Coupons are not copied on split.
-                if(LoyaProcessors.BonusData.ContainsKey(order))
+                if(LoyaProcessors.BonusData.ContainsKey(orderId))
                 {
                     PluginContext.Log.Info("adding bonus data");
-                    var old_data = LoyaProcessors.BonusData[order];
+                    var old_data = LoyaProcessors.BonusData[orderId];
 
                     foreach(var newid in new_ids)
                     {
@@ -156,10 +156,10 @@ namespace Resto.Front.Api.CydeVel
                 }
 
 
-                if (LoyaProcessors.ProcessorsData.ContainsKey(order))
+                if (LoyaProcessors.ProcessorsData.ContainsKey(orderId))
                 {
                     PluginContext.Log.Info("adding processors data");
-                    var old_data = LoyaProcessors.ProcessorsData[order];
+                    var old_data = LoyaProcessors.ProcessorsData[orderId];
 
                     foreach (var newid in new_ids)
                     {
@@ -175,10 +175,10 @@ namespace Resto.Front.Api.CydeVel
                 }
 
 
-                if (LoyaProcessors.Gifts.ContainsKey(order))
+                if (LoyaProcessors.Gifts.ContainsKey(orderId))
                 {
                     PluginContext.Log.Info("adding gifts data");
-                    var old_data = LoyaProcessors.Gifts[order];
+                    var old_data = LoyaProcessors.Gifts[orderId];
 
                     foreach (var newid in new_ids)
                     {
