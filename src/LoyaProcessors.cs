@@ -325,8 +325,6 @@ namespace Resto.Front.Api.CydeVel
         /// </summary>
         public static List<RawGift> AddGifts(IOrder order, IOperationService operations, RawCheck result)
         {
-            // Every gift line added to the check gets a quantity of 1.
-            var c = 1;
             if (order.Status == OrderStatus.Bill)
             {
                 PluginContext.Log.Info("Не добавляем подарки в статусе - пречек");
@@ -351,31 +349,26 @@ namespace Resto.Front.Api.CydeVel
                             continue;
                         }
 
+                        var s = operations.CreateEditSession();
+                        // The order is re-read before each add, because earlier submits in
+                        // this loop change it. The item goes to the first guest, or to null
+                        // when there are no guests.
+                        var o = operations.GetOrderById(order.Id);
+                        var pr = s.AddOrderProductItem(1, prod, o, o.Guests?.FirstOrDefault());
+                        var simpleModifiers = prod.GetSimpleModifiers();
+                        foreach (var simpleModifier in simpleModifiers)
                         {
-                            IOrder o;
-                            var s = operations.CreateEditSession();
-                            // The order is re-read before each add, because earlier submits in
-                            // this loop change it. The item goes to the first guest, or to null
-                            // when there are no guests.
-                            var pr = s.AddOrderProductItem(1, prod,
-                                o = operations.GetOrderById(order.Id), o.Guests?.FirstOrDefault());
-                            var simpleModifiers = prod.GetSimpleModifiers();
-                            foreach (var simpleModifier in simpleModifiers)
+                            // Only modifiers with a positive MinimumAmount are added, at
+                            // exactly that amount, so the product meets its required
+                            // modifiers.
+                            if (simpleModifier.MinimumAmount > 0)
                             {
-                                // Only modifiers with a positive MinimumAmount are added, at
-                                // exactly that amount, so the product meets its required
-                                // modifiers.
-                                if (simpleModifier.MinimumAmount > 0)
-                                {
-                                    s.AddOrderModifierItem(simpleModifier.MinimumAmount, simpleModifier.Product, null,
-                                        o, pr);
-                                }
+                                s.AddOrderModifierItem(simpleModifier.MinimumAmount, simpleModifier.Product, null,
+                                    o, pr);
                             }
-
-                            operations.SubmitChanges(operations.GetCredentials(), s);
-
-
                         }
+
+                        operations.SubmitChanges(operations.GetCredentials(), s);
 
                         newGifts.Add(new RawGift()
                         {
@@ -387,7 +380,7 @@ namespace Resto.Front.Api.CydeVel
                         // Line ids continue from the current count. Three existing lines make the
                         // next id 4.
                         item.id = result.items.Count + 1;
-                        item.quantity = c;
+                        item.quantity = 1;
                         item.price = "0";
                         item.total = "0";
                         item.minTotal = "0";
