@@ -395,7 +395,7 @@ namespace Resto.Front.Api.CydeVel
 
         internal static void EmergencyCancelPayment(decimal sum, Guid? orderId, Guid paymentTypeId,
             Guid transactionId, IUser cashier, IReceiptPrinter printer, IViewManager viewManager,
-            IPaymentDataContext contextr)
+            IPaymentDataContext context)
         {
         }
 
@@ -415,7 +415,6 @@ namespace Resto.Front.Api.CydeVel
                     return;
                 }
                 result.usedAwards = new RawCheckUserdAwards();
-                var id = order.Id;
                 var payments = PluginContext.Operations.GetOrderById(order.Id)
                     .Payments;
                 // The amounts actually applied are read back from the order's payments, because
@@ -459,7 +458,7 @@ namespace Resto.Front.Api.CydeVel
                     {
                         Coupons.Remove(order.Id);
                     }
-                    Coupons.Add(id,res.awards.coupons);
+                    Coupons.Add(order.Id,res.awards.coupons);
                 }
 
                 Loya.Confirm(res);
